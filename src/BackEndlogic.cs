@@ -1,0 +1,62 @@
+using System;
+using System.Collections;
+using System.Web;
+using System.Web.UI;
+using Microsoft.Web.Services3;
+using System.Web.Mail;
+using log4net;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+public class BackEndlogic : System.Web.UI.Page
+{
+    String AppStateString = null;   
+    Hashtable additonalParamTable = new Hashtable();
+    JObject jObject = null;
+
+    protected void Page_Load(object sender, System.EventArgs e)
+    {
+        foreach (string s in HttpContext.Current.Request.Params)
+        {
+            if (s.Trim().Equals("ALL_HTTP"))
+            {
+                break;
+            }
+            if (s.Trim().Equals("AppStateString"))
+            {
+                AppStateString = HttpContext.Current.Request.Params["AppStateString"];
+                if (AppStateString.StartsWith("("))
+                {
+                    AppStateString = AppStateString.Substring(1, AppStateString.Length - 2);
+                }
+            }
+            else
+            {
+                String val = HttpContext.Current.Request.Params[s];
+                additonalParamTable.Add(s, val);
+            }
+        }
+        try
+        {
+            if (AppStateString != null && AppStateString.Length > 0)
+            {
+                jObject = (JObject)JavaScriptConvert.DeserializeObject(AppStateString);
+            }
+
+            jObject = PerformLogic(jObject, additonalParamTable);
+
+            string jsonString = JavaScriptConvert.SerializeObject(jObject);
+            Response.Write(jsonString);
+        }
+        catch (Exception exc)
+        {
+            Response.Write("{\"errorMsg\": \"" + exc.Message + "\"}");
+        }
+    }
+
+    public virtual JObject PerformLogic(JObject jsonObject, Hashtable paramTable)
+    {
+        String returnStr = "{errorMsg: 'PerformLogic(): Not implemented'}";
+        return (JObject)JavaScriptConvert.DeserializeObject(returnStr);
+    }
+}
