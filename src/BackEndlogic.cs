@@ -40,12 +40,12 @@ public class BackEndlogic : System.Web.UI.Page
         {
             if (AppStateString != null && AppStateString.Length > 0)
             {
-                jObject = (JObject)JavaScriptConvert.DeserializeObject(AppStateString);
+                jObject = (JObject)JsonConvert.DeserializeObject(AppStateString);
             }
 
             jObject = PerformLogic(jObject, additonalParamTable);
 
-            string jsonString = JavaScriptConvert.SerializeObject(jObject);
+            string jsonString = JsonConvert.SerializeObject(jObject);
             Response.Write(jsonString);
         }
         catch (Exception exc)
@@ -57,6 +57,6 @@ public class BackEndlogic : System.Web.UI.Page
     public virtual JObject PerformLogic(JObject jsonObject, Hashtable paramTable)
     {
         String returnStr = "{errorMsg: 'PerformLogic(): Not implemented'}";
-        return (JObject)JavaScriptConvert.DeserializeObject(returnStr);
+        return (JObject)JsonConvert.DeserializeObject(returnStr);
     }
 }

@@ -429,7 +429,7 @@ public class CVDBConnProfile
 
             if (jprp != null && jprp.Value != null)
             {
-                if (jprp.Value.Type.Equals(JsonTokenType.String))
+                if (jprp.Value.Type.Equals(JTokenType.String))
                 {
                     strValue = (string)((JValue)jprp.Value).Value; //to remove symbol escapes coming from json
                 }
@@ -474,7 +474,7 @@ public class CVDBConnProfile
 
                 if (jpCustObj != null && jpCustObj.Value != null)
                 {
-                    if (jpCustObj.Value.Type.Equals(JsonTokenType.String))
+                    if (jpCustObj.Value.Type.Equals(JTokenType.String))
                     {
                         strCustParamValue = (string)((JValue)jpCustObj.Value).Value;// to remove symbol escapes coming from json
                     }
@@ -554,7 +554,7 @@ public class CVDBConnProfile
 
             if (jprp != null && jprp.Value != null)
             {
-                if (jprp.Value.Type.Equals(JsonTokenType.String)) strValue = (string)((JValue)jprp.Value).Value; // remove symbol escapes coming from json
+                if (jprp.Value.Type.Equals(JTokenType.String)) strValue = (string)((JValue)jprp.Value).Value; // remove symbol escapes coming from json
                 else strValue = jprp.Value.ToString();
                 m_Log.Debug("strKey: '" + strKey + "' -- strValue: '" + maskSecret(strKey, strValue) + "'");
 
@@ -593,7 +593,7 @@ public class CVDBConnProfile
 
                 if (jpCustObj != null && jpCustObj.Value != null)
                 {
-                    if (jpCustObj.Value.Type.Equals(JsonTokenType.String)) strCustParamValue = (string)((JValue)jpCustObj.Value).Value; // remove symbol escapes coming from json
+                    if (jpCustObj.Value.Type.Equals(JTokenType.String)) strCustParamValue = (string)((JValue)jpCustObj.Value).Value; // remove symbol escapes coming from json
                     else strCustParamValue = jpCustObj.Value.ToString();
                     m_Log.Debug("Adding custParamKey: '" + strCustParamKey + "' -- custParamValue: '" + maskSecret(strCustParamKey, strCustParamValue) + "'");
                     m_mapCustomProperties.Add(strCustParamKey, strCustParamValue);

@@ -76,7 +76,7 @@ public class restproxy : System.Web.UI.Page
                     {
                         continue;
                     }
-                    if (prop.Value.Type.Equals(JsonTokenType.String))
+                    if (prop.Value.Type.Equals(JTokenType.String))
                     {
                         value = (String)((JValue)prop.Value).Value;
                     }
@@ -183,7 +183,7 @@ public class restproxy : System.Web.UI.Page
                         {
                             continue;
                         }
-                        if (prop.Value.Type.Equals(JsonTokenType.String))
+                        if (prop.Value.Type.Equals(JTokenType.String))
                         {
                             value = (String)((JValue)prop.Value).Value;
                         }
@@ -308,7 +308,7 @@ public class restproxy : System.Web.UI.Page
             {
                 continue;
             }
-            if (prop.Value.Type.Equals(JsonTokenType.String))
+            if (prop.Value.Type.Equals(JTokenType.String))
             {
                 value = (String)((JValue)prop.Value).Value;
             }
@@ -358,7 +358,7 @@ public class restproxy : System.Web.UI.Page
                     {
                         continue;
                     }
-                    if (prop.Value.Type.Equals(JsonTokenType.String))
+                    if (prop.Value.Type.Equals(JTokenType.String))
                     {
                         value = (String)((JValue)prop.Value).Value;
                     }
@@ -547,7 +547,7 @@ public class restproxy : System.Web.UI.Page
                 doc.XmlResolver = null;
                 doc.LoadXml(initialData);
                 reader.Close();
-                strResult = JavaScriptConvert.SerializeXmlNode(doc.DocumentElement);
+                strResult = JsonConvert.SerializeXmlNode(doc.DocumentElement);
                 Response.AppendToLog("ContentTypeUnkXML");
                 m_Log.Debug("parseResultData() Out");
                 return strResult;
@@ -559,7 +559,7 @@ public class restproxy : System.Web.UI.Page
                 Response.AppendToLog("Exception Occured: " + exception.Message.ToString());
                 Dictionary<string, string> returnInfo = new Dictionary<string, string>();
                 returnInfo.Add("result", initialData);
-                String returnString = JavaScriptConvert.SerializeObject(returnInfo);
+                String returnString = JsonConvert.SerializeObject(returnInfo);
                 return returnString;
             }
         }
@@ -583,7 +583,7 @@ public class restproxy : System.Web.UI.Page
                     doc.XmlResolver = null;
                     doc.LoadXml(strData);
                     reader.Close();
-                    strResult = JavaScriptConvert.SerializeXmlNode(doc.DocumentElement);
+                    strResult = JsonConvert.SerializeXmlNode(doc.DocumentElement);
                     m_Log.Debug("convertToJson() Out");
                     return strResult;
                 }
@@ -607,7 +607,7 @@ public class restproxy : System.Web.UI.Page
                 Response.AppendToLog("ContentTypeTEXT");
                 Dictionary<string, string> returnInfo = new Dictionary<string, string>();
                 returnInfo.Add("result", strData);
-                String returnString = JavaScriptConvert.SerializeObject(returnInfo);
+                String returnString = JsonConvert.SerializeObject(returnInfo);
                 Response.AppendToLog("ContentTypeTEXT:" + returnString);
                 m_Log.Debug("convertToJson() ContentTypeTEXT Out");
                 return returnString;
