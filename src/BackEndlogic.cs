@@ -16,7 +16,7 @@ public class BackEndlogic : System.Web.UI.Page
 
     protected void Page_Load(object sender, System.EventArgs e)
     {
-        foreach (string s in HttpContext.Current.Request.Params)
+        foreach (string s in HttpContext.Current.Request.Params.AllKeys)
         {
             if (s.Trim().Equals("ALL_HTTP"))
             {

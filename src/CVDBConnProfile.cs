@@ -110,7 +110,7 @@ public class CVDBConnProfile
 
             if (m_strConnPropString != null && m_strConnPropString.Length > 0)
             {
-                m_strConnPropString = m_strConnPropString.Substring(1, m_strConnPropString.Length - 1);
+                m_strConnPropString = m_strConnPropString.Substring(1, m_strConnPropString.Length - 2);
                 m_Log.Debug("Overriden Property Sring after removing braces: " + m_strConnPropString);
 
                 var customConnString = getProperty(PropertyNameENUM.dbPropCustomConnString).Trim();
@@ -198,7 +198,7 @@ public class CVDBConnProfile
         {
             if (m_strConnPropString != null && m_strConnPropString.Length > 0)
             {
-                m_strConnPropString = m_strConnPropString.Substring(1, m_strConnPropString.Length - 1);
+                m_strConnPropString = m_strConnPropString.Substring(1, m_strConnPropString.Length - 2);
                 populateFromReqString();
             }
         }
