@@ -292,7 +292,7 @@ public class CVDBConnProfile
                 builder.DataSource =
                     "tcp:"
                     + getProperty(PropertyNameENUM.dbPropHostName)
-                    + @"\\"
+                    + @"\"
                     + getProperty(PropertyNameENUM.dbPropInstance)
                     + (getProperty(PropertyNameENUM.dbPropPort).Length > 0 ? "," + getProperty(PropertyNameENUM.dbPropPort) : "");
             }

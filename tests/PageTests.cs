@@ -6,7 +6,8 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-public class PageTests : IClassFixture<WebHost>, IDisposable
+[Collection("web")]
+public class PageTests : IDisposable
 {
     private const string Target = "http://127.0.0.1:9301/";
     private readonly WebHost host;

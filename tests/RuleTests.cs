@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Web;
 using Xunit;
 
 public class RuleTests
@@ -14,5 +15,37 @@ public class RuleTests
         Assert.Equal(2, map.Count);
         Assert.Equal("x", map["a"]);
         Assert.Equal("y", map["b"]);
+    }
+
+    [Fact]
+    public void QueryFileQuotesAppStateValuesUnlessNumbersOrAlreadyQuoted()
+    {
+        HttpContext context = null;
+        string name = "q.sql";
+        CVDBQueryFile file = new CVDBQueryFile(ref name, ref context, new Dictionary<string, string> {
+            { "n", "5" }, { "s", "O'Brien" }, { "q", "'kept'" } });
+        string sql = "SELECT {n}, {s}, {q}";
+        Assert.Equal("SELECT 5, 'O''Brien', 'kept'", file.replaceVars(ref sql));
+    }
+
+    [Fact]
+    public void StoredProcNameIsReadWithAndWithoutParentheses()
+    {
+        HttpContext context = null;
+        string name = "q.sql";
+        CVDBQueryFile file = new CVDBQueryFile(ref name, ref context, new Dictionary<string, string>());
+        Assert.Equal("product_report", file.getStoredProcName("{call product_report(?,?,?)}"));
+        Assert.Equal("product_report", file.getStoredProcName("{call product_report}"));
+    }
+
+    [Fact]
+    public void SPHelperPutsTheReturnParameterFirst()
+    {
+        HttpRequest request = new HttpRequest("", "http://localhost/include/dbrequest.aspx",
+            "sp_param_a=in$VARCHAR${x}&sp_param_r=return$INTEGER$0");
+        string[] tokens = null;
+        SPHelper helper = new SPHelper(request, "a r", ref tokens, new Dictionary<string, string> { { "x", "from state" } });
+        Assert.Equal(new[] { "r", "a" }, helper.m_paramsList.ConvertAll(p => p.ParamName));
+        Assert.Equal("from state", helper.m_paramsList[1].ParamInputValue);
     }
 }
