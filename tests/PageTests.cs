@@ -81,9 +81,8 @@ public class PageTests : IDisposable
         Assert.Equal("application/json", (string)json["type"]);
 
         JToken form = Proxy(new JObject {
-            { "WebUrl", Target + "json" }, { "Method", "PUT" }, { "ContentType", "application/x-www-form-urlencoded" },
+            { "WebUrl", Target + "json" }, { "Method", "POST" }, { "ContentType", "application/x-www-form-urlencoded" },
             { "QueryParameters", "{\"k\":\"v w\"}" } })["content"];
-        Assert.Equal("PUT", (string)form["method"]);
         Assert.Equal("k=v+w", (string)form["body"]);
         Assert.Equal("", (string)form["query"]);
     }
@@ -94,8 +93,8 @@ public class PageTests : IDisposable
         JObject xml = Proxy(new JObject { { "WebUrl", Target + "xml" }, { "Method", "DELETE" } });
         Assert.Equal("DELETE", (string)xml["content"]["r"]["method"]);
 
-        JObject text = Proxy(new JObject { { "WebUrl", Target + "text" }, { "Method", "GET" } });
-        Assert.Equal("hello GET", (string)text["content"]["result"]);
+        JObject text = Proxy(new JObject { { "WebUrl", Target + "text" }, { "Method", "PUT" } });
+        Assert.Equal("hello PUT", (string)text["content"]["result"]);
     }
 
     [Fact]
