@@ -5,6 +5,7 @@ using System.Data;
 using System.Data.Common;
 using System.Data.OleDb;
 using System.Data.SqlClient;
+using Newtonsoft.Json;
 
 public class CVDBCommand
 {
@@ -300,7 +301,7 @@ public class CVDBCommand
                 strInputOutputParam.Append(strTempColumn);
                 strInputOutputParam.Append("\"");
                 strInputOutputParam.Append(":");
-                strInputOutputParam.Append("\"").Append(param.Value).Append("\"");
+                strInputOutputParam.Append(JsonConvert.ToString(Convert.ToString(param.Value)));
                 strInputOutputParam.Append(",");
             } // end foreach
             strInputOutputParam.Remove(strInputOutputParam.Length - 1, 1);
@@ -339,7 +340,7 @@ public class CVDBCommand
             while (oReader.Read()) {
                 strTemp.Append("[");
                 for (int nCount = 0; nCount < oReader.FieldCount; nCount++) {
-                    strTemp.Append("\"").Append(oReader[nCount]).Append("\"");
+                    strTemp.Append(JsonConvert.ToString(Convert.ToString(oReader[nCount])));
                     strTemp.Append(",");
                 }
                 if( strTemp.ToString().EndsWith(",") ) {

@@ -245,8 +245,8 @@ public class CVDBConnProfile
                 //loop to add customParameters (like HDR, IMEX, etc)
                 foreach (String KeyValPair in CustParams)
                 {
-                    String[] KeyVal = KeyValPair.Split('=');
-                    m_mapCustomProperties.Add(KeyVal[0], KeyVal[1]);
+                    String[] KeyVal = KeyValPair.Split(new[] { '=' }, 2);
+                    m_mapCustomProperties[KeyVal[0]] = KeyVal[1];
                 }
 
                 nFilled = 1;

@@ -4,6 +4,7 @@ using log4net;
 using log4net.Config;
 using System.Web;
 using System.Collections.Generic;
+using System.Globalization;
 
 
 public class CVDBQueryFile
@@ -95,7 +96,7 @@ public class CVDBQueryFile
     public String replaceVars(ref String strSQL)
     {
         m_Log.Info("CVDBQueryFile::replaceVars(strSQL: '" + strSQL + "') in");
-        bool replaceNeeded = (strSQL.IndexOf('{') > 0);
+        bool replaceNeeded = (strSQL.IndexOf('{') >= 0);
         if (!replaceNeeded)
         {
             m_Log.Info("CVDBQueryFile::replaceVars() - no subs - out: " + strSQL);
@@ -109,7 +110,7 @@ public class CVDBQueryFile
             String strReplaceWith = format(pair.Value);
             m_Log.Info("CVDBQueryFile::replaceVars() - strToReplace: " + strToReplace + ", replace with " + strReplaceWith);
             strSQLReplaced = strSQLReplaced.Replace(strToReplace, strReplaceWith);
-            if (strSQLReplaced.IndexOf('{') <= 0)
+            if (strSQLReplaced.IndexOf('{') < 0)
             {
                 break;
             }
@@ -131,7 +132,8 @@ public class CVDBQueryFile
         }
 
         double checkNumber = 0;
-        Boolean isNumber = double.TryParse(varValue, out checkNumber);
+        Boolean isNumber = double.TryParse(varValue, NumberStyles.Float, CultureInfo.InvariantCulture, out checkNumber)
+            && !double.IsNaN(checkNumber) && !double.IsInfinity(checkNumber);
         if (isNumber)
         {
             m_Log.Info("CVDBQueryFile::format(varValue: " + varValue + ") out - number - no quotes");

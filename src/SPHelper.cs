@@ -66,7 +66,7 @@ public class SPHelper
             strMappingParam = strMappingParam.Replace("$$", "$");
 
             //... split the param properties using '$' character
-            String[] arrParamTokens = strMappingParam.Split('$');
+            String[] arrParamTokens = strMappingParam.Split(new[] { '$' }, 3);
 
             spParam.ParamDirection = arrParamTokens[0];     //In, Out, InOut, Return
             spParam.ParamType = arrParamTokens[1];          //Varchar, Char, Nvarchar, Nchar, Integer, Numeric, Number

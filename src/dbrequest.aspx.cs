@@ -115,10 +115,11 @@ public class dbrequest : System.Web.UI.Page
         m_Log.Debug("strConnString supplied: " + (strConnString != null && strConnString.Length > 0));
         m_Log.Debug("strConnPropString supplied: " + (strConnPropString != null && strConnPropString.Length > 0));
 
-        strAppState = HttpUtility.UrlDecode(strAppState);
+        if (m_strTokens != null) // only POSTed values come still URL-encoded: QueryString has decoded the GET ones
+            strAppState = HttpUtility.UrlDecode(strAppState);
         if (strConnString != null && strConnString.Length > 0) 
             strConnString = HttpUtility.UrlDecode(strConnString);
-        if (strConnPropString != null && strConnPropString.Length > 0) 
+        if (m_strTokens != null && strConnPropString != null && strConnPropString.Length > 0) 
             strConnPropString = HttpUtility.UrlDecode(strConnPropString);
         m_Log.Debug("After Decoding strConnString length: " + (strConnString != null ? strConnString.Length : 0));
         m_Log.Debug("After Decoding strConnPropString length: " + (strConnPropString != null ? strConnPropString.Length : 0));
@@ -147,11 +148,8 @@ public class dbrequest : System.Web.UI.Page
         // Validate Connection Parameters
         ConnProfile.validate (out strMessage);
 
-        // If the connString was passed in we are done
-        if (strConnString != null && strConnString.Length > 0)
-            strConnectionString = strConnString;
-        else
-            strConnectionString = ConnProfile.getConnectionString();
+        // The connection string always comes from the profile: a connString passed in is not used
+        strConnectionString = ConnProfile.getConnectionString();
         strDbType = ConnProfile.getDbType();
 
 
@@ -187,7 +185,7 @@ public class dbrequest : System.Web.UI.Page
             }
         } catch (DbException dbe)
         {
-            if (dbe.Message.IndexOf("Timeout", StringComparison.InvariantCultureIgnoreCase) > 0)
+            if (dbe.Message.IndexOf("Timeout", StringComparison.InvariantCultureIgnoreCase) >= 0)
             {
                 handleError("Database error: ", m_strERRORTYPE_DBTIMEOUT, dbe.Message, ref oResponse);
             } else
@@ -268,7 +266,7 @@ public class dbrequest : System.Web.UI.Page
             }
         }
         
-        if (reqString != null && reqString.Length > 0) {
+        if (m_strTokens != null && reqString != null && reqString.Length > 0) {
             reqString = HttpUtility.UrlDecode(reqString);
         }
         m_Log.Debug("strReqType: " + strReqType);
@@ -326,8 +324,8 @@ public class dbrequest : System.Web.UI.Page
 
         StringBuilder objStrError = new StringBuilder();
 
-        strErrorMessage = strErrorMessage.Replace("\"", "\\\"");
-        strExceptionMessage = strExceptionMessage.Replace("\"", "\\\"");
+        strErrorMessage = strErrorMessage.Replace("\\", "\\\\").Replace("\"", "\\\"");
+        strExceptionMessage = strExceptionMessage.Replace("\\", "\\\\").Replace("\"", "\\\"");
         strErrorMessage = strErrorMessage.Replace("\r\n", " ").Replace("\n", " ").Replace("\r", " ");
         strExceptionMessage = strExceptionMessage.Replace("\r\n", " ").Replace("\n", " ").Replace("\r", " ");
 
@@ -396,8 +394,8 @@ public class dbrequest : System.Web.UI.Page
                       }
                     }
 
-                    sb.Append("\"").Append(paramName).Append("\"").Append(":");
-                    sb.Append("\"").Append(paramVal).Append("\"");
+                    sb.Append(JsonConvert.ToString(paramName)).Append(":");
+                    sb.Append(JsonConvert.ToString(paramVal));
                     sb.Append(",");
                 }
             }

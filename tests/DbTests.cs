@@ -35,24 +35,28 @@ public class DbTests
         JObject post = host.Post("dbrequest.aspx", WebHost.Form("db_query", "products.sql", "db_name", "demo", "db_timeout", "10",
             "AppStateString", "[{\"category\":\"food\"}]"));
         Assert.Equal("[[\"4\",\"Bread\",\"1.20\"]]", post["db_result"].ToString(Newtonsoft.Json.Formatting.None));
+
+        JObject quoted = host.Get("dbrequest.aspx", WebHost.Form("db_query", "products.sql", "db_name", "demo", "db_timeout", "10",
+            "AppStateString", "[{\"category\":\"misc\"}]"));
+        Assert.Equal("Pie \"Deluxe\" C:\\oven\nhot", (string)quoted["db_result"][0][1]);
     }
 
     [Fact]
     public void StoredProcedureAnswersRowsAndOutputParametersByGetAndPost()
     {
-        Func<string, string> call = category => WebHost.Form("db_query", "product_report.sql", "db_name", "demo", "db_timeout", "10",
+        Func<string, string, string> call = (category, label) => WebHost.Form("db_query", "product_report.sql", "db_name", "demo", "db_timeout", "10",
             "db_query_type", "StoredProcedure", "sp_param_list", "ret p_category p_count p_label",
             "sp_param_ret", "return$INTEGER$0", "sp_param_p_category", "in$VARCHAR${category}",
-            "sp_param_p_count", "output$INTEGER$", "sp_param_p_label", "inout$VARCHAR$Report",
+            "sp_param_p_count", "output$INTEGER$", "sp_param_p_label", "inout$VARCHAR$" + label,
             "AppStateString", "[{\"category\":\"" + category + "\"}]");
 
-        JObject get = host.Get("dbrequest.aspx", call("drinks"));
+        JObject get = host.Get("dbrequest.aspx", call("drinks", "US$$5"));
         Assert.Equal(Drinks, get["db_result"].ToString(Newtonsoft.Json.Formatting.None));
-        Assert.Equal("{\"ret\":\"0\",\"p_count\":\"3\",\"p_label\":\"Report: drinks\"}", get["db_outparams"].ToString(Newtonsoft.Json.Formatting.None));
+        Assert.Equal("{\"ret\":\"0\",\"p_count\":\"3\",\"p_label\":\"US$5: drinks\"}", get["db_outparams"].ToString(Newtonsoft.Json.Formatting.None));
 
-        JObject post = host.Post("dbrequest.aspx", call("food"));
+        JObject post = host.Post("dbrequest.aspx", call("food", "Say \"hi\" C:\\temp"));
         Assert.Equal("1", (string)post["db_outparams"]["p_count"]);
-        Assert.Equal("Report: food", (string)post["db_outparams"]["p_label"]);
+        Assert.Equal("Say \"hi\" C:\\temp: food", (string)post["db_outparams"]["p_label"]);
     }
 
     [Fact]
@@ -60,6 +64,10 @@ public class DbTests
     {
         Assert.Equal(Drinks, Query("inst", "({\"username\":\"demo\",\"password\":\"demo\"})")["db_result"].ToString(Newtonsoft.Json.Formatting.None));
         Assert.Equal(Drinks, Query("custom", "({\"username\":\"demo\",\"password\":\"demo\"})")["db_result"].ToString(Newtonsoft.Json.Formatting.None));
+
+        JObject ownConnString = host.Get("dbrequest.aspx", WebHost.Form("db_query", "products.sql", "db_name", "demo", "db_timeout", "10",
+            "AppStateString", "[{\"category\":\"drinks\"}]", "connString", "Data Source=127.0.0.1,1;User ID=demo;Password=demo"));
+        Assert.Equal(Drinks, ownConnString["db_result"].ToString(Newtonsoft.Json.Formatting.None));
 
         JObject wrong = Query("inst", "({\"username\":\"demo\",\"password\":\"nope\"})");
         Assert.Contains("Login failed for user 'demo'", (string)wrong["errorMsg"]);

@@ -15,6 +15,8 @@ public class RuleTests
         Assert.Equal(2, map.Count);
         Assert.Equal("x", map["a"]);
         Assert.Equal("y", map["b"]);
+
+        Assert.Equal("say \"hi\" C:\\temp", dbrequest.GetAppState("URS_MAP::a:say \"hi\" C:\\temp")["a"]);
     }
 
     [Fact]
@@ -26,6 +28,8 @@ public class RuleTests
             { "n", "5" }, { "s", "O'Brien" }, { "q", "'kept'" } });
         string sql = "SELECT {n}, {s}, {q}";
         Assert.Equal("SELECT 5, 'O''Brien', 'kept'", file.replaceVars(ref sql));
+        string call = "{call p({n})}";
+        Assert.Equal("{call p(5)}", file.replaceVars(ref call));
     }
 
     [Fact]

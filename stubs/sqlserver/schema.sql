@@ -14,7 +14,8 @@ INSERT INTO products VALUES
   (1, 'Tea', 'drinks', 2.50),
   (2, 'Coffee', 'drinks', 3.00),
   (3, 'Water', 'drinks', NULL),
-  (4, 'Bread', 'food', 1.20);
+  (4, 'Bread', 'food', 1.20),
+  (5, 'Pie "Deluxe" C:\\oven\nhot', 'misc', 4.00);
 
 -- Lists a category's products, counts them (OUT) and appends the category to a label (INOUT).
 DELIMITER //
