@@ -18,6 +18,10 @@ public class BackEndlogic : System.Web.UI.Page
     {
         foreach (string s in HttpContext.Current.Request.Params.AllKeys)
         {
+            if (s == null)
+            {
+                continue;
+            }
             if (s.Trim().Equals("ALL_HTTP"))
             {
                 break;
@@ -25,7 +29,7 @@ public class BackEndlogic : System.Web.UI.Page
             if (s.Trim().Equals("AppStateString"))
             {
                 AppStateString = HttpContext.Current.Request.Params["AppStateString"];
-                if (AppStateString.StartsWith("("))
+                if (AppStateString.StartsWith("(") && AppStateString.EndsWith(")"))
                 {
                     AppStateString = AppStateString.Substring(1, AppStateString.Length - 2);
                 }
@@ -50,7 +54,7 @@ public class BackEndlogic : System.Web.UI.Page
         }
         catch (Exception exc)
         {
-            Response.Write("{\"errorMsg\": \"" + exc.Message + "\"}");
+            Response.Write("{\"errorMsg\": " + JsonConvert.ToString(exc.Message, '"', StringEscapeHandling.EscapeHtml) + "}");
         }
     }
 

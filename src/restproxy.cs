@@ -217,7 +217,7 @@ public class restproxy : System.Web.UI.Page
         strBuilderError.Append("\"status\"").Append(":");
         strBuilderError.Append(strErrorCode);
         strBuilderError.Append(",\"headers\":").Append(headers);
-        strBuilderError.Append(",\"error\":\"").Append(strErrorMessage).Append("\"}");
+        strBuilderError.Append(",\"error\":").Append(JsonConvert.ToString(strErrorMessage)).Append("}");
         m_Log.Debug("strError: " + strBuilderError);
         return strBuilderError.ToString();
     }
@@ -336,6 +336,11 @@ public class restproxy : System.Web.UI.Page
                 WebUrl += string.IsNullOrEmpty(ParamStr) ? "" : "?" + ParamStr;        
             }
             HttpWebRequest restRequest = (HttpWebRequest)HttpWebRequest.Create(WebUrl);
+            String allowedHosts = System.Web.Configuration.WebConfigurationManager.AppSettings["restProxyAllowedHosts"] ?? "";
+            if (Array.IndexOf(allowedHosts.Replace(" ", "").ToLower().Split(','), restRequest.RequestUri.Host) < 0)
+            {
+                return handleError("Host not allowed: " + restRequest.RequestUri.Host, "403", "{}");
+            }
 
             restRequest.Method = Protocol;
             restRequest.ContentType = EncType;
@@ -377,7 +382,7 @@ public class restproxy : System.Web.UI.Page
                     }
                     else if (name.Trim().Equals("Content-Length"))
                     {
-                        restRequest.ContentLength = value.Length;
+                        restRequest.ContentLength = long.Parse(value);
                     }
                     else if (name.Trim().Equals("Content-Type"))
                     {
@@ -445,11 +450,13 @@ public class restproxy : System.Web.UI.Page
                 responseStream = (HttpWebResponse)restRequest.GetResponse();
                 StreamReader reader = new StreamReader(responseStream.GetResponseStream());
                 strResult += convertToJson(reader, responseStream.ContentType);
+                reader.Close();
                 responseCode = getResponseCode(responseStream.StatusCode);
             }
             catch (WebException webEx)
             {
-                return handleError(webEx.Message, "400", "{}");
+                HttpWebResponse errorResponse = webEx.Response as HttpWebResponse;
+                return handleError(webEx.Message, errorResponse != null ? getResponseCode(errorResponse.StatusCode) : "400", "{}");
             }
             m_Log.Debug("result: " + strResult);
             m_Log.Debug("fetchURL() out");
@@ -523,7 +530,7 @@ public class restproxy : System.Web.UI.Page
         {
             return "503";
         }
-        return "500";
+        return ((int)code).ToString();
     }
 
     private String parseResultData(StreamReader reader, JsonTextReader jsonReader, String initialData)

@@ -82,7 +82,7 @@ public class PageTests : IDisposable
 
         JToken form = Proxy(new JObject {
             { "WebUrl", Target + "json" }, { "Method", "POST" }, { "ContentType", "application/x-www-form-urlencoded" },
-            { "QueryParameters", "{\"k\":\"v w\"}" } })["content"];
+            { "QueryParameters", "{\"k\":\"v w\"}" }, { "CustomHeaders", "{\"Content-Length\":\"5\"}" } })["content"];
         Assert.Equal("k=v+w", (string)form["body"]);
         Assert.Equal("", (string)form["query"]);
     }
@@ -108,13 +108,19 @@ public class PageTests : IDisposable
     }
 
     [Fact]
-    public void RestProxyAnswersErrorsForAnEmptyBodyAndAnUnreachableTarget()
+    public void RestProxyAnswersErrorsForAnEmptyBodyAnUnreachableTargetAndAnUnlistedHost()
     {
         Assert.Equal("{\"status\":500,\"headers\":{},\"error\":\"Input Parameters not supplied\"}",
             new WebClient().UploadString(WebHost.Url("restproxy.aspx"), ""));
 
         JObject down = Proxy(new JObject { { "WebUrl", "http://127.0.0.1:9/" }, { "Method", "GET" } });
         Assert.Equal(400, (int)down["status"]);
+
+        JObject notFound = Proxy(new JObject { { "WebUrl", "./include/nothing.aspx" }, { "Method", "GET" } });
+        Assert.Equal(404, (int)notFound["status"]);
+
+        JObject otherHost = Proxy(new JObject { { "WebUrl", "http://other.invalid/" }, { "Method", "GET" } });
+        Assert.Equal(403, (int)otherHost["status"]);
     }
 
     [Fact]
@@ -130,6 +136,9 @@ public class PageTests : IDisposable
 
         JObject notAnObject = host.Get("backendlogic.aspx", "AppStateString=" + Uri.EscapeDataString("([1])"));
         Assert.NotNull(notAnObject["errorMsg"]);
+
+        JObject badEscape = host.Get("backendlogic.aspx", "AppStateString=" + Uri.EscapeDataString("({\"path\":\"C:\\data\"})"));
+        Assert.StartsWith("Bad JSON escape sequence: \\d.", (string)badEscape["errorMsg"]);
     }
 
     [Fact]
