@@ -281,8 +281,8 @@ public class restproxy : System.Web.UI.Page
                         }
                     }
 
-                    URS_MAP_STR_BUILDER.Append("\"").Append(name).Append("\"").Append(":");
-                    URS_MAP_STR_BUILDER.Append("\"").Append(val).Append("\"");
+                    URS_MAP_STR_BUILDER.Append(JsonConvert.ToString(name)).Append(":");
+                    URS_MAP_STR_BUILDER.Append(JsonConvert.ToString(val));
                     URS_MAP_STR_BUILDER.Append(",");
                 }
             }

@@ -17,6 +17,7 @@ public class RuleTests
         Assert.Equal("y", map["b"]);
 
         Assert.Equal("say \"hi\" C:\\temp", dbrequest.GetAppState("URS_MAP::a:say \"hi\" C:\\temp")["a"]);
+        Assert.Equal("say \"hi\" C:\\temp", restproxy.GetAppState("URS_MAP::a:say \"hi\" C:\\temp")["a"]);
     }
 
     [Fact]
