@@ -11,7 +11,7 @@ using Newtonsoft.Json.Linq;
 public class BackEndlogic : System.Web.UI.Page
 {
     String AppStateString = null;   
-    Hashtable additonalParamTable = new Hashtable();
+    Hashtable additionalParamTable = new Hashtable();
     JObject jObject = null;
 
     protected void Page_Load(object sender, System.EventArgs e)
@@ -37,7 +37,7 @@ public class BackEndlogic : System.Web.UI.Page
             else
             {
                 String val = HttpContext.Current.Request.Params[s];
-                additonalParamTable.Add(s, val);
+                additionalParamTable.Add(s, val);
             }
         }
         try
@@ -47,7 +47,7 @@ public class BackEndlogic : System.Web.UI.Page
                 jObject = (JObject)JsonConvert.DeserializeObject(AppStateString);
             }
 
-            jObject = PerformLogic(jObject, additonalParamTable);
+            jObject = PerformLogic(jObject, additionalParamTable);
 
             string jsonString = JsonConvert.SerializeObject(jObject);
             Response.Write(jsonString);

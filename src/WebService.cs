@@ -17,8 +17,8 @@ public class WebService : System.Web.UI.Page
     }
 
     [WebServiceBindingAttribute(Name = "LocalBinding")]
-    public class WebServcClient : Microsoft.Web.Services3.WebServicesClientProtocol
+    public class WebServiceClient : Microsoft.Web.Services3.WebServicesClientProtocol
     {
-        public WebServcClient() : base() { }
+        public WebServiceClient() : base() { }
     }
 }

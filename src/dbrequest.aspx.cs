@@ -370,12 +370,12 @@ public class dbrequest : System.Web.UI.Page
         if (strAppState.StartsWith("URS_MAP::"))
         {
             strAppState = strAppState.Substring("URS_MAP::".Length);
-            String[] params1 = Regex.Split(strAppState, "\\|");
+            String[] arrParams = Regex.Split(strAppState, "\\|");
             StringBuilder sb = new StringBuilder("");
             int iColonPos = 0;
             String paramName = "";
             String paramVal = "";
-            foreach (String s in params1)
+            foreach (String s in arrParams)
             {
                 m_Log.Debug("    param: " + s);
                 if (s.Length > 0 && s.Contains(":"))

@@ -31,7 +31,7 @@ public class restproxy : System.Web.UI.Page
     private string appXml = "application/xml";
     private string textPlain = "text/plain";
     private String WebUrl = "";
-    private String Protocol = "";
+    private String Method = "";
     private String EncType = "";
     private String UserName = "";
     private String Password = "";
@@ -54,9 +54,9 @@ public class restproxy : System.Web.UI.Page
         m_Log.Debug("_________________________________________________");
         m_Log.Debug("getWebRequest() In");
 
-        string strHandler = new System.IO.StreamReader(ctxClient.Request.InputStream).ReadToEnd();
+        string strRequestBody = new System.IO.StreamReader(ctxClient.Request.InputStream).ReadToEnd();
 
-        if (strHandler == null || strHandler.Length == 0)
+        if (strRequestBody == null || strRequestBody.Length == 0)
         {
             return handleError("Input Parameters not supplied", "500", "{}");
         }
@@ -64,7 +64,7 @@ public class restproxy : System.Web.UI.Page
         {
             try
             {
-                string inputJson = System.Web.HttpUtility.UrlDecode(strHandler);
+                string inputJson = System.Web.HttpUtility.UrlDecode(strRequestBody);
                 JObject jobject = JObject.Parse(inputJson);
               
                 IEnumerable<JProperty> propertyList = jobject.Children<JProperty>();
@@ -93,7 +93,7 @@ public class restproxy : System.Web.UI.Page
                     }
                     else if (name.Equals("Method", System.StringComparison.InvariantCultureIgnoreCase))
                     {
-                        Protocol = value;
+                        Method = value;
                     }
                     else if (name.Equals("ContentType", System.StringComparison.InvariantCultureIgnoreCase))
                     {
@@ -226,21 +226,21 @@ public class restproxy : System.Web.UI.Page
     {
         m_Log.Debug("handleResult() in");
         m_Log.Debug("strData: " + strData);
-        StringBuilder resultBuilderError = new StringBuilder();
-        resultBuilderError.Append("{");
-        resultBuilderError.Append("\"status\"").Append(":");
-        resultBuilderError.Append(strCode);
-        resultBuilderError.Append(",\"headers\":").Append(headers);
+        StringBuilder resultBuilder = new StringBuilder();
+        resultBuilder.Append("{");
+        resultBuilder.Append("\"status\"").Append(":");
+        resultBuilder.Append(strCode);
+        resultBuilder.Append(",\"headers\":").Append(headers);
         if (strData == null || strData.Length == 0)
         {
-            resultBuilderError.Append("}");
+            resultBuilder.Append("}");
         }
         else
         {
-            resultBuilderError.Append(",\"content\":").Append(strData).Append("}");
+            resultBuilder.Append(",\"content\":").Append(strData).Append("}");
         }
           
-        return resultBuilderError.ToString();
+        return resultBuilder.ToString();
     }
 
     public static Dictionary<string, string> GetAppState(string strAppState)
@@ -330,8 +330,8 @@ public class restproxy : System.Web.UI.Page
         
         try
         {
-            Protocol = Protocol.ToUpper();
-            if (Protocol.EndsWith("GET") || Protocol.EndsWith("DELETE"))
+            Method = Method.ToUpper();
+            if (Method.EndsWith("GET") || Method.EndsWith("DELETE"))
             {
                 WebUrl += string.IsNullOrEmpty(ParamStr) ? "" : "?" + ParamStr;        
             }
@@ -342,7 +342,7 @@ public class restproxy : System.Web.UI.Page
                 return handleError("Host not allowed: " + restRequest.RequestUri.Host, "403", "{}");
             }
 
-            restRequest.Method = Protocol;
+            restRequest.Method = Method;
             restRequest.ContentType = EncType;
             restRequest.Timeout = int.Parse(ConTimeout);
             restRequest.ReadWriteTimeout = int.Parse(ReadWriteTimeout);            
@@ -415,7 +415,7 @@ public class restproxy : System.Web.UI.Page
                 }
             }
             
-            if (Protocol.Equals("POST") || Protocol.Equals("PUT"))
+            if (Method.Equals("POST") || Method.Equals("PUT"))
             {
                 using (Stream reqStream = restRequest.GetRequestStream())
                 {                    
@@ -441,17 +441,17 @@ public class restproxy : System.Web.UI.Page
                 }
             }
 
-            HttpWebResponse responseStream = null;
+            HttpWebResponse restResponse = null;
             strResult = "";
 
             String responseCode = "200";
             try
             {
-                responseStream = (HttpWebResponse)restRequest.GetResponse();
-                StreamReader reader = new StreamReader(responseStream.GetResponseStream());
-                strResult += convertToJson(reader, responseStream.ContentType);
+                restResponse = (HttpWebResponse)restRequest.GetResponse();
+                StreamReader reader = new StreamReader(restResponse.GetResponseStream());
+                strResult += convertToJson(reader, restResponse.ContentType);
                 reader.Close();
-                responseCode = getResponseCode(responseStream.StatusCode);
+                responseCode = getResponseCode(restResponse.StatusCode);
             }
             catch (WebException webEx)
             {
@@ -460,7 +460,7 @@ public class restproxy : System.Web.UI.Page
             }
             m_Log.Debug("result: " + strResult);
             m_Log.Debug("fetchURL() out");
-            return handleResult(strResult, responseCode, formHeadersObj(responseStream.Headers));
+            return handleResult(strResult, responseCode, formHeadersObj(restResponse.Headers));
         }
         catch (Exception e)
         {
