@@ -94,7 +94,7 @@ public class CVDBCommand
                 } // end if
                 if (sqlParam.Direction == ParameterDirection.Input
                     || sqlParam.Direction == ParameterDirection.InputOutput) {
-                    sqlParam.Value      = param.ParamInputValue.ToString();
+                    sqlParam.Value      = param.ParamInputValue;
                 } // end if
                 sqlParam.ParameterName  = (nParamCount != 0) ? '@' + param.ParamName : param.ParamName;
 
@@ -141,7 +141,7 @@ public class CVDBCommand
                 }
                 if (oleDbParam.Direction == ParameterDirection.Input
                     || oleDbParam.Direction == ParameterDirection.InputOutput) {
-                    oleDbParam.Value    = param.ParamInputValue.ToString();
+                    oleDbParam.Value    = param.ParamInputValue;
                 }
                 oleDbParam.ParameterName    = (nParamCount != 0) ? '@' + param.ParamName : param.ParamName;
 
@@ -294,7 +294,7 @@ public class CVDBCommand
         if (lstParams.Count > 0) {
             foreach (DbParameter param in lstParams) {
                 strInputOutputParam.Append("\"");
-                string strTempColumn = param.ParameterName.ToString();
+                string strTempColumn = param.ParameterName;
                 if (strTempColumn.IndexOf('@') == 0) {
                     strTempColumn   = strTempColumn.Remove(0, 1);
                 }

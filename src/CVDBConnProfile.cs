@@ -159,7 +159,7 @@ public class CVDBConnProfile
 
     private string readEncryptionKey()
     {
-        var encKeyFilePath = WebConfigurationManager.AppSettings["composerEncryptionKey"]; ;
+        var encKeyFilePath = WebConfigurationManager.AppSettings["composerEncryptionKey"];
 
         if (encKeyFilePath == null || encKeyFilePath.Trim().Length == 0)
         {

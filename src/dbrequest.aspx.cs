@@ -331,7 +331,7 @@ public class dbrequest : System.Web.UI.Page
 
         objStrError.Append("{");
         objStrError.Append("\"errorMsg\"").Append(":");
-        objStrError.Append("\"").Append(strErrorMessage).Append("");
+        objStrError.Append("\"").Append(strErrorMessage);
         objStrError.Append(" ").Append(strExceptionMessage).Append("\"");
         if (strErrorType.Length > 0)
         {

@@ -157,11 +157,10 @@ public class restproxy : System.Web.UI.Page
                     int location = WebUrl.IndexOf("/");
                     if (location != -1)
                     {
-                        int fullLen = WebUrl.Length;
-                        WebUrl = WebUrl.Substring(location + 1, fullLen - location - 1);
+                        WebUrl = WebUrl.Substring(location + 1);
                     }
                     urlString += ctxClient.Request.ServerVariables["SERVER_PORT"];
-                    urlString += ctxClient.Request.RawUrl.ToString();
+                    urlString += ctxClient.Request.RawUrl;
                     int pos1 = urlString.IndexOf("include");
                     if (pos1 != -1)
                     {
@@ -425,9 +424,8 @@ public class restproxy : System.Web.UI.Page
                         if (this.BodyContent != null)
                         {
                             // content is a json body
-                            JObject jsonContent = this.BodyContent;
-                            m_Log.Debug(this.EncType + " encoding JObject: " + jsonContent.ToString());
-                            Byte[] bodyDataBytes = encoding.GetBytes(jsonContent.ToString());
+                            m_Log.Debug(this.EncType + " encoding JObject: " + this.BodyContent.ToString());
+                            Byte[] bodyDataBytes = encoding.GetBytes(this.BodyContent.ToString());
                             reqStream.Write(bodyDataBytes, 0, bodyDataBytes.Length);
                         }
                     }     
@@ -563,7 +561,7 @@ public class restproxy : System.Web.UI.Page
             {
                 m_Log.Debug("parseResultData() Exception: " + exception.Message);
                 Response.AppendToLog("ContentTypeUnkTEXT");
-                Response.AppendToLog("Exception Occured: " + exception.Message.ToString());
+                Response.AppendToLog("Exception Occured: " + exception.Message);
                 Dictionary<string, string> returnInfo = new Dictionary<string, string>();
                 returnInfo.Add("result", initialData);
                 String returnString = JsonConvert.SerializeObject(returnInfo);
@@ -581,7 +579,7 @@ public class restproxy : System.Web.UI.Page
         JsonTextReader jsonReader = new JsonTextReader(textReader);
         if (contentType != null && contentType.Length > 0)
         {
-            Response.AppendToLog("Content-Type:" + contentType.ToString());
+            Response.AppendToLog("Content-Type:" + contentType);
             if (contentType.ToLower().StartsWith(this.textXml) || contentType.ToLower().StartsWith(this.appXml))
             {
                 try
